@@ -287,7 +287,7 @@ public partial class NumericOps
 
     private sealed class ArgumentBinder : IDisposable
     {
-        private List<GCHandle> handles;
+        private List<GCHandle> handles = new List<GCHandle>();
 
         public void Dispose()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Xunit;
 
 public partial class NumericOps
@@ -92,6 +93,18 @@ public partial class NumericOps
             Assert.Equal(2L, pair.GetValue());
             Assert.Equal(2.0, target.GetDouble());
             Assert.Equal(typeof(long), pair.GetValueType());
+        }
+
+        [Fact]
+        public void ArgumentBinderPinsAndFreesOnce()
+        {
+            byte[] data = new byte[4];
+            ArgumentBinder binder = new ArgumentBinder();
+            IntPtr address = binder.PinObject(data);
+            Marshal.WriteByte(address, 2, 42);
+            Assert.Equal(42, data[2]);
+            binder.Dispose();
+            binder.Dispose();
         }
     }
 }
