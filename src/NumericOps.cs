@@ -102,14 +102,14 @@ public partial class NumericOps
             ulong sum = left + right;
             Int64Value result = new Int64Value((long)sum);
             int flags = 0;
-            // Flag 8 is set when both operands differ in sign from the sum at the tested bit, and
+            // Flag 8 is set when both operands differ in sign from the sum at the top bit, and
             // flag 32 uses the usual carry-out formula. Both test a single bit, so they stay
             // independent of each other.
-            if (((left ^ sum) & (right ^ sum) & 0x80000000UL) != 0)
+            if (((left ^ sum) & (right ^ sum) & 0x8000000000000000UL) != 0)
             {
                 flags |= 8;
             }
-            if (((left ^ ((left ^ right) & (right ^ sum))) & 0x80000000UL) != 0)
+            if (((left ^ ((left ^ right) & (right ^ sum))) & 0x8000000000000000UL) != 0)
             {
                 flags |= 32;
             }
@@ -218,11 +218,11 @@ public partial class NumericOps
             ulong product = left * right;
             Int64Value result = new Int64Value((long)product);
             int flags = 0;
-            if (((left ^ product) & (right ^ product) & 0x80000000UL) != 0)
+            if (((left ^ product) & (right ^ product) & 0x8000000000000000UL) != 0)
             {
                 flags |= 8;
             }
-            if (((left ^ ((left ^ right) & (right ^ product))) & 0x80000000UL) != 0)
+            if (((left ^ ((left ^ right) & (right ^ product))) & 0x8000000000000000UL) != 0)
             {
                 flags |= 32;
             }

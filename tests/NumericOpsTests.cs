@@ -38,6 +38,21 @@ public partial class NumericOps
         }
 
         [Fact]
+        public void AddAndMultiplyFlagsUseTopBit()
+        {
+            Assert.Equal(8, AddFlags(long.MaxValue, 1));
+            Assert.Equal(40, AddFlags(long.MinValue, long.MinValue));
+            Assert.Equal(0, AddFlags(0x7FFFFFFF, 1));
+            Assert.Equal(0, AddFlags(0xFFFFFFFF, 1));
+            Assert.Equal(32, Int64Value.MultiplyValues(new Int64Value(1L << 32), Unsigned(1L << 32)).GetDepth());
+        }
+
+        private static int AddFlags(long left, long right)
+        {
+            return Int64Value.CombineBits(new Int64Value(left), new Int64Value(right)).GetDepth();
+        }
+
+        [Fact]
         public void BitOperationsAndShifts()
         {
             StackValue nor = Int64Value.NorBits(new Int64Value(-1), new Int64Value(-1));
