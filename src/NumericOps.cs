@@ -49,18 +49,18 @@ public partial class NumericOps
             // the cast, the UIntPtr constructor would throw OverflowException.
             if (UIntPtr.Size != 4)
             {
-                value = (ulong)ky;
+                value = (ulong)longValue;
             }
             else
             {
-                value = (uint)ky;
+                value = (uint)longValue;
             }
             return new UIntPtr(value);
         }
 
         public override StackValue Copy()
         {
-            Int64Value copy = new Int64Value(ky);
+            Int64Value copy = new Int64Value(longValue);
             // Passes this value's depth to the copy through SetInt32, the same call the operations
             // use to store their flags.
             copy.SetInt32(GetDepth());
@@ -69,12 +69,12 @@ public partial class NumericOps
 
         public override uint AsUInt32()
         {
-            return (uint)ky;
+            return (uint)longValue;
         }
 
         public override short AsInt16()
         {
-            return (short)ky;
+            return (short)longValue;
         }
 
         public static StackValue ShiftRight(StackValue value, StackValue count)
@@ -92,7 +92,7 @@ public partial class NumericOps
 
         public override sbyte AsSByte()
         {
-            return (sbyte)ky;
+            return (sbyte)longValue;
         }
 
         public static StackValue CombineBits(StackValue first, StackValue second)
@@ -119,17 +119,17 @@ public partial class NumericOps
 
         public override byte AsByte()
         {
-            return (byte)ky;
+            return (byte)longValue;
         }
 
         public override ulong GetUInt64()
         {
-            return (ulong)ky;
+            return (ulong)longValue;
         }
 
         public override int AsInt32()
         {
-            return (int)ky;
+            return (int)longValue;
         }
 
         public static StackValue NorBits(StackValue first, StackValue second)
@@ -171,12 +171,12 @@ public partial class NumericOps
 
         public override ushort AsUInt16()
         {
-            return (ushort)ky;
+            return (ushort)longValue;
         }
 
         public override char AsChar()
         {
-            return (char)ky;
+            return (char)longValue;
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ public partial class NumericOps
         {
             // Convert.ToInt64 turns null into 0, rounds doubles to even (2.5 becomes 2), and
             // throws on text or values out of range.
-            ky = Convert.ToInt64(value);
+            longValue = Convert.ToInt64(value);
         }
 
         public static StackValue MultiplyValues(StackValue first, StackValue second)
@@ -254,34 +254,34 @@ public partial class NumericOps
             // value is out of range.
             if (IntPtr.Size != 4)
             {
-                value = ky;
+                value = longValue;
             }
             else
             {
-                value = (int)ky;
+                value = (int)longValue;
             }
             return new IntPtr(value);
         }
 
         public override object GetValue()
         {
-            return ky;
+            return longValue;
         }
 
         public override long GetInt64()
         {
-            return ky;
+            return longValue;
         }
 
         public override float GetSingle()
         {
             // Magnitudes above 2^24 can lose precision in the conversion to float.
-            return ky;
+            return longValue;
         }
 
         public Int64Value(long value)
         {
-            ky = value;
+            longValue = value;
         }
     }
 

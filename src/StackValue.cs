@@ -131,7 +131,7 @@ public partial class NumericOps
 
     private sealed partial class Int64Value
     {
-        private long ky;
+        private long longValue;
     }
 
     private sealed partial class PairValue
