@@ -9,7 +9,7 @@ public partial class NumericOps
         Int64Value minusOne = new Int64Value(-1);
         Int64Value one = new Int64Value(1);
         Int64Value unsignedOne = new Int64Value(1);
-        unsignedOne.SetInt32(16);
+        unsignedOne.SetDepth(16);
         Console.WriteLine("compare -1, 1 signed: " + Int64Value.CompareValues(minusOne, one).GetValue());
         Console.WriteLine("compare -1, 1 unsigned: " + Int64Value.CompareValues(minusOne, unsignedOne).GetValue());
 

@@ -61,9 +61,9 @@ public partial class NumericOps
         public override StackValue Copy()
         {
             Int64Value copy = new Int64Value(longValue);
-            // Passes this value's depth to the copy through SetInt32, the same call the operations
+            // Passes this value's depth to the copy through SetDepth, the same call the operations
             // use to store their flags.
-            copy.SetInt32(GetDepth());
+            copy.SetDepth(GetDepth());
             return copy;
         }
 
@@ -113,7 +113,7 @@ public partial class NumericOps
             {
                 flags |= 32;
             }
-            result.SetInt32(flags);
+            result.SetDepth(flags);
             return result;
         }
 
@@ -147,7 +147,7 @@ public partial class NumericOps
             {
                 flags |= 64;
             }
-            result.SetInt32(flags);
+            result.SetDepth(flags);
             return result;
         }
 
@@ -165,7 +165,7 @@ public partial class NumericOps
             {
                 flags |= 64;
             }
-            result.SetInt32(flags);
+            result.SetDepth(flags);
             return result;
         }
 
@@ -243,7 +243,7 @@ public partial class NumericOps
                     flags |= 32;
                 }
             }
-            result.SetInt32(flags);
+            result.SetDepth(flags);
             return result;
         }
 

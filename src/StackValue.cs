@@ -7,7 +7,7 @@ public partial class NumericOps
         private int depth;
 
         // The operations store their flags here; bit 16 asks for the unsigned form.
-        public void SetInt32(int value)
+        public void SetDepth(int value)
         {
             depth = value;
         }
@@ -124,7 +124,7 @@ public partial class NumericOps
         public override StackValue Copy()
         {
             Int32Value copy = new Int32Value(intValue);
-            copy.SetInt32(GetDepth());
+            copy.SetDepth(GetDepth());
             return copy;
         }
     }
@@ -163,7 +163,7 @@ public partial class NumericOps
         public override StackValue Copy()
         {
             BinaryOps copy = new BinaryOps(doubleValue);
-            copy.SetInt32(GetDepth());
+            copy.SetDepth(GetDepth());
             return copy;
         }
     }

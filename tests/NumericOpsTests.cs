@@ -9,7 +9,7 @@ public partial class NumericOps
         private static Int64Value Unsigned(long value)
         {
             Int64Value result = new Int64Value(value);
-            result.SetInt32(16);
+            result.SetDepth(16);
             return result;
         }
 
