@@ -382,7 +382,7 @@ public partial class NumericOps
 
         public override char AsChar()
         {
-            return (char)(ushort)doubleValue;
+            return (char)doubleValue;
         }
 
         public override double GetDouble()
